@@ -1,0 +1,11 @@
+namespace Velnera.Utils
+{
+    public class ExcelInfo
+    {
+        public string FullPath { get; set; }
+
+        public string Mapped { get; set; }
+
+        public string Bitness { get; set; }
+    }
+}
