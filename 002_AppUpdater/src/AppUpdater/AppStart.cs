@@ -36,7 +36,7 @@ namespace Velnera.AppUpdater
         {
             try
             {
-                string updateExePath = Path.Combine(Velnera.Utils.OtherUtils2.InstallPath, "Updater.exe");
+                string updateExePath = Path.Combine(Velnera.Utils.RepairInstall.InstallPath, "Updater.exe");
                 if (File.Exists(updateExePath))
                 {
                     Process.Start(updateExePath);
@@ -86,7 +86,7 @@ namespace Velnera.AppUpdater
         {
             try
             {
-                string batPath = Path.Combine(Velnera.Utils.OtherUtils2.InstallPath, "start.bat");
+                string batPath = Path.Combine(Velnera.Utils.RepairInstall.InstallPath, "start.bat");
                 FileStream fileStream = new FileStream(batPath, FileMode.Create);
                 StreamWriter wr = new StreamWriter(fileStream);
 
@@ -115,7 +115,7 @@ namespace Velnera.AppUpdater
             string res = "0";
             try
             {
-                string startPath = Path.Combine(Velnera.Utils.OtherUtils2.InstallPath, "start.txt");
+                string startPath = Path.Combine(Velnera.Utils.RepairInstall.InstallPath, "start.txt");
                 if (!File.Exists(startPath))
                 {
                     return res;
@@ -163,7 +163,7 @@ namespace Velnera.AppUpdater
 
         static bool OpenXll()
         {
-            string xllPath = Path.Combine(Velnera.Utils.OtherUtils2.InstallPath, "ExWinner.xll");
+            string xllPath = Path.Combine(Velnera.Utils.RepairInstall.InstallPath, "ExWinner.xll");
             bool isRun = OpenFileByDefault(xllPath);
             if (!isRun)
             {
@@ -171,7 +171,7 @@ namespace Velnera.AppUpdater
                 {
                     try
                     {
-                        xllPath = Path.Combine(Velnera.Utils.OtherUtils2.InstallPath, "ExWinner64.xll");
+                        xllPath = Path.Combine(Velnera.Utils.RepairInstall.InstallPath, "ExWinner64.xll");
                         return OpenFileByDefault(xllPath);
                     }
                     catch

@@ -21,7 +21,7 @@ namespace Velnera.Utils
 
         private static string _installPath = "";
 
-        internal static string InstallPath
+        public static string InstallPath
         {
             get
             {
