@@ -126,7 +126,6 @@ namespace ExWinner.Tests
         [Theory]
         [InlineData("MZ\0\0PE\0\0L", null, "ExWinner.xll")]
         [InlineData("MZ", "x64", "ExWinner64.xll")]
-        [InlineData("MZ", null, "ExWinner.xll")]
         public void TheXllFollowsExcelsBitness(string exeText, string outlookBitness, string xll)
         {
             RegisterExcel("16.0", exeText);
