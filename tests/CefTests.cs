@@ -36,7 +36,7 @@ namespace ExWinner.Tests
             string output = TestRegistry.RunMono(BrowserSubprocessExe, "--type=renderer");
 
             Assert.Contains("LibCefDir: " + cefDir + Environment.NewLine, output);
-            Assert.Contains("Switch: disable-web-security", output);
+            Assert.DoesNotContain("disable-web-security", output);
             Assert.Contains("Switch: proxy-server=\"proxy.local:8080\"", output);
         }
 
@@ -89,7 +89,7 @@ namespace ExWinner.Tests
         }
 
         [Fact]
-        public void OpenWebSiteFallsBackToTheDefaultBrowserAndThrowsOn()
+        public void OpenWebSiteFallsBackToTheDefaultBrowserAndFailsOnlyWhenNoneOpens()
         {
             string browserDir = TestRegistry.NewFolder();
             string browser = Path.Combine(browserDir, "browser");
@@ -98,13 +98,16 @@ namespace ExWinner.Tests
             Process.Start("chmod", "+x \"" + browser + "\"").WaitForExit();
             TestRegistry.Set(Registry.ClassesRoot, @"http\shell\open\command", "", "\"" + browser + "\" \"%1\"");
 
-            Assert.ThrowsAny<Win32Exception>(() => CEFOtherUtils.OpenWebSite("http://localhost/exwinner"));
+            CEFOtherUtils.OpenWebSite("http://localhost/exwinner");
 
             for (int i = 0; i < 100 && !File.Exists(opened); i++)
             {
                 Thread.Sleep(100);
             }
             Assert.Equal("http://localhost/exwinner", File.ReadAllText(opened).Trim());
+
+            TestRegistry.Set(Registry.ClassesRoot, @"http\shell\open\command", "", Path.Combine(browserDir, "missing"));
+            Assert.ThrowsAny<Win32Exception>(() => CEFOtherUtils.OpenWebSite("http://localhost/exwinner"));
         }
     }
 }

@@ -39,7 +39,6 @@ namespace BrowserSubprocess
                 },
                 commandline =>
                 {
-                    commandline.AppendSwitch("disable-web-security");
                     string ieProxy = CEFOtherUtils.GetIEProxy();
                     if (string.IsNullOrEmpty(ieProxy))
                     {

@@ -94,12 +94,10 @@ namespace Velnera.CefControl.Utils
                 //先判断 IE 是否存在
                 Process.Start(GetIEFilePath(), url);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 如果 IE 不存在，则打开默认浏览器
                 Process.Start(GetDefaultWebBrowserFilePath(), url);
-
-                throw ex;
             }
         }
 
