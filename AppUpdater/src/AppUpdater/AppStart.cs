@@ -228,7 +228,7 @@ namespace Velnera.AppUpdater
             }
             else
             {
-                bool isRun = OpenInExcelSub1(excelDir);
+                bool isRun = OpenInExcelByPath(excelDir);
                 if (!isRun)
                 {
                     bool isRun1 = OpenInExcelByEnv();
@@ -264,12 +264,12 @@ namespace Velnera.AppUpdater
             }
         }
 
-        static bool OpenInExcelSub1(string dir)
+        static bool OpenInExcelByPath(string excelPath)
         {
-            if (!string.IsNullOrEmpty(dir) && File.Exists(dir))
+            if (!string.IsNullOrEmpty(excelPath) && File.Exists(excelPath))
             {
                 ProcessStartInfo pInfo = new ProcessStartInfo();
-                pInfo.FileName = "\"" + dir + "\"";
+                pInfo.FileName = "\"" + excelPath + "\"";
                 pInfo.UseShellExecute = false;
                 using (var oExcel = new Process())
                 {

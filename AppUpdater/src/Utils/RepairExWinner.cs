@@ -238,18 +238,18 @@ namespace Velnera.Utils
             rkLM.Dispose();
         }
 
-        private ExcelInfo GetExcelInfo(RegistryKey officeKey, string valuename, string excelPath)
+        private ExcelInfo GetExcelInfo(RegistryKey officeKey, string mapped, string excelPath)
         {
             ExcelInfo info = new ExcelInfo
             {
                 FullPath = excelPath,
-                Mapped = valuename,
+                Mapped = mapped,
                 Bitness = GetExcelBitByExe(excelPath)
             };
             if (string.IsNullOrEmpty(info.Bitness))
             {
                 info.Bitness = "32";
-                RegistryKey outlookKey = officeKey.OpenSubKey(valuename + @"\Outlook", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ExecuteKey);
+                RegistryKey outlookKey = officeKey.OpenSubKey(mapped + @"\Outlook", RegistryKeyPermissionCheck.ReadWriteSubTree, System.Security.AccessControl.RegistryRights.ExecuteKey);
                 if (outlookKey != null && outlookKey.GetValue("Bitness") != null)
                 {
                     if (outlookKey.GetValue("Bitness").ToString().ToLower() == "x86")
@@ -267,7 +267,7 @@ namespace Velnera.Utils
 
         private string GetExcelBitByExe(string excelExePath)
         {
-            string x64 = "";
+            string bitness = "";
             try
             {
                 using (FileStream fsRead = new FileStream(excelExePath, FileMode.Open, FileAccess.Read))
@@ -295,12 +295,12 @@ namespace Velnera.Utils
                             isX64 = "\0" + "PE" + sb.ToString() + "d";
                             if (content.IndexOf(isX32) >= 0)
                             {
-                                x64 = "32";
+                                bitness = "32";
                                 break;
                             }
                             else if (content.IndexOf(isX64) >= 0)
                             {
-                                x64 = "64";
+                                bitness = "64";
                                 break;
                             }
                             sb.Append("\0");
@@ -314,7 +314,7 @@ namespace Velnera.Utils
             {
             }
 
-            return x64;
+            return bitness;
         }
 
         private string GetLocationName(List<string> lsNames)
@@ -376,9 +376,9 @@ namespace Velnera.Utils
 
             foreach (var excelInfo in _listExcelInfo)
             {
-                if (!WriteXllReg1(officeKey, excelInfo, ref flag))
+                if (!WriteTrustedLocationReg(officeKey, excelInfo, ref flag))
                 {
-                    WriteXllReg2(officeKey, excelInfo, ref flag);
+                    WriteOpenXllReg(officeKey, excelInfo, ref flag);
                 }
             }
 
@@ -389,7 +389,7 @@ namespace Velnera.Utils
             return flag;
         }
 
-        private bool WriteXllReg1(RegistryKey officeKey, ExcelInfo excelInfo, ref bool flag)
+        private bool WriteTrustedLocationReg(RegistryKey officeKey, ExcelInfo excelInfo, ref bool flag)
         {
             try
             {
@@ -437,7 +437,7 @@ namespace Velnera.Utils
             return false;
         }
 
-        private void WriteXllReg2(RegistryKey officeKey, ExcelInfo excelInfo, ref bool flag)
+        private void WriteOpenXllReg(RegistryKey officeKey, ExcelInfo excelInfo, ref bool flag)
         {
             try
             {
@@ -451,10 +451,10 @@ namespace Velnera.Utils
                     var list = valueNames.FindAll(n => { int id; return n.ToLower().StartsWith("open") && (n.ToLower() == "open" || int.TryParse(n.ToLower().Replace("open", ""), out id)); });
                     foreach (string item in list)
                     {
-                        string Lostxllpath = excelKey.GetValue(item)?.ToString() ?? string.Empty;
-                        if (Lostxllpath.Trim().ToLower().StartsWith("/r "))
+                        string openXllPath = excelKey.GetValue(item)?.ToString() ?? string.Empty;
+                        if (openXllPath.Trim().ToLower().StartsWith("/r "))
                         {
-                            if (xllPath.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar) == (Lostxllpath.Trim().Substring(3).Replace("\"", "").Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar)))
+                            if (xllPath.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar) == (openXllPath.Trim().Substring(3).Replace("\"", "").Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar)))
                                 findvalue = true;
                         }
                     }
@@ -491,8 +491,8 @@ namespace Velnera.Utils
 
             foreach (var excelInfo in _listExcelInfo)
             {
-                DeletAllXllReg1(officeKey, excelInfo, ref bDeleted);
-                DeletAllXllReg2(officeKey, excelInfo, ref bDeleted);
+                DeletAllTrustedLocationReg(officeKey, excelInfo, ref bDeleted);
+                DeletAllOpenXllReg(officeKey, excelInfo, ref bDeleted);
             }
 
             officeKey.Close();
@@ -503,11 +503,11 @@ namespace Velnera.Utils
             return bDeleted;
         }
 
-        private static void DeletAllXllReg1(RegistryKey excelKey, ExcelInfo excelInfo, ref bool flag)
+        private static void DeletAllTrustedLocationReg(RegistryKey officeKey, ExcelInfo excelInfo, ref bool flag)
         {
             try
             {
-                RegistryKey excelExKey = excelKey.OpenSubKey(excelInfo.Mapped + @"\Excel\Security\Trusted Locations", true);
+                RegistryKey excelExKey = officeKey.OpenSubKey(excelInfo.Mapped + @"\Excel\Security\Trusted Locations", true);
                 if (excelExKey == null)
                     return;
 
@@ -541,7 +541,7 @@ namespace Velnera.Utils
             }
         }
 
-        private static void DeletAllXllReg2(RegistryKey excelKey, ExcelInfo excelInfo, ref bool flag)
+        private static void DeletAllOpenXllReg(RegistryKey officeKey, ExcelInfo excelInfo, ref bool flag)
         {
             bool EndsWithXll(string str)
             {
@@ -549,7 +549,7 @@ namespace Velnera.Utils
             }
             try
             {
-                RegistryKey excelExKey = excelKey.OpenSubKey(excelInfo.Mapped + @"\Excel\Options", true);
+                RegistryKey excelExKey = officeKey.OpenSubKey(excelInfo.Mapped + @"\Excel\Options", true);
                 if (excelExKey == null)
                     return;
 
@@ -557,16 +557,16 @@ namespace Velnera.Utils
                 var list = valueNames.FindAll(n => { int id; return n.ToLower().StartsWith("open") && (n.ToLower() == "open" || int.TryParse(n.ToLower().Replace("open", ""), out id)); });
                 foreach (string item in list)
                 {
-                    string LostXllItem = excelExKey.GetValue(item)?.ToString() ?? string.Empty;
+                    string openXllPath = excelExKey.GetValue(item)?.ToString() ?? string.Empty;
 
-                    if (LostXllItem.Trim().ToLower().StartsWith("/r "))
-                        LostXllItem = LostXllItem.Trim().Substring(3).Replace("\"", "").Trim();
+                    if (openXllPath.Trim().ToLower().StartsWith("/r "))
+                        openXllPath = openXllPath.Trim().Substring(3).Replace("\"", "").Trim();
                     else
-                        LostXllItem = LostXllItem.Trim().Replace("\"", "").Trim();
+                        openXllPath = openXllPath.Trim().Replace("\"", "").Trim();
 
-                    LostXllItem = LostXllItem.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+                    openXllPath = openXllPath.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 
-                    if (EndsWithXll(LostXllItem.ToString()))
+                    if (EndsWithXll(openXllPath.ToString()))
                     {
                         excelExKey.DeleteValue(item);
                         flag = true;
@@ -939,8 +939,8 @@ namespace Velnera.Utils
 
             foreach (var excelInfo in _listExcelInfo)
             {
-                DelOtherXllReg1(officeKey, excelInfo);
-                DelOtherXllReg2(officeKey, excelInfo);
+                DelOtherTrustedLocationReg(officeKey, excelInfo);
+                DelOtherOpenXllReg(officeKey, excelInfo);
             }
 
             officeKey.Close();
@@ -949,12 +949,12 @@ namespace Velnera.Utils
             Registry.CurrentUser.Close();
         }
 
-        private static void DelOtherXllReg1(RegistryKey excelKey, ExcelInfo excelInfo)
+        private static void DelOtherTrustedLocationReg(RegistryKey officeKey, ExcelInfo excelInfo)
         {
             try
             {
                 string installDir = (InstallPath ?? string.Empty).Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);
-                RegistryKey excelExKey = excelKey.OpenSubKey(excelInfo.Mapped + @"\Excel\Security\Trusted Locations", true);
+                RegistryKey excelExKey = officeKey.OpenSubKey(excelInfo.Mapped + @"\Excel\Security\Trusted Locations", true);
                 if (excelExKey == null)
                     return;
 
@@ -984,14 +984,14 @@ namespace Velnera.Utils
             }
         }
 
-        private static void DelOtherXllReg2(RegistryKey excelKey, ExcelInfo excelInfo)
+        private static void DelOtherOpenXllReg(RegistryKey officeKey, ExcelInfo excelInfo)
         {
             try
             {
                 string installDir = InstallPath;
                 string xllPath = Path.Combine(installDir, excelInfo.Bitness == "32" ? "ExWinner.xll" : "ExWinner64.xll");
                 xllPath = xllPath.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);
-                RegistryKey excelExKey = excelKey.OpenSubKey(excelInfo.Mapped + @"\Excel\Options", true);
+                RegistryKey excelExKey = officeKey.OpenSubKey(excelInfo.Mapped + @"\Excel\Options", true);
                 if (excelExKey == null)
                     return;
 
@@ -999,17 +999,17 @@ namespace Velnera.Utils
                 var list = valueNames.FindAll(n => { int id; return n.ToLower().StartsWith("open") && (n.ToLower() == "open" || int.TryParse(n.ToLower().Replace("open", ""), out id)); });
                 foreach (string item in list)
                 {
-                    string LostXllItem = excelExKey.GetValue(item)?.ToString();
-                    if (string.IsNullOrWhiteSpace(LostXllItem))
+                    string openXllPath = excelExKey.GetValue(item)?.ToString();
+                    if (string.IsNullOrWhiteSpace(openXllPath))
                         continue;
 
-                    if (LostXllItem.Trim().ToLower().StartsWith("/r "))
-                        LostXllItem = LostXllItem.Trim().Substring(3);
+                    if (openXllPath.Trim().ToLower().StartsWith("/r "))
+                        openXllPath = openXllPath.Trim().Substring(3);
 
-                    LostXllItem = LostXllItem.Replace("\"", "").Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+                    openXllPath = openXllPath.Replace("\"", "").Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 
 
-                    if (xllPath != LostXllItem && (LostXllItem.EndsWith("exwinner.xll") || LostXllItem.EndsWith("exwinner64.xll")))
+                    if (xllPath != openXllPath && (openXllPath.EndsWith("exwinner.xll") || openXllPath.EndsWith("exwinner64.xll")))
                         excelExKey.DeleteValue(item);
                 }
                 excelExKey.Close();

@@ -113,7 +113,7 @@ namespace Velnera.Utils
                     return;
                 }
                 var browserSubprocess = Path.Combine(InstallPath, "BrowserSubprocess.exe");
-                var BrowserSubprocess64 = Path.Combine(InstallPath, "BrowserSubprocess64.exe");
+                var browserSubprocess64 = Path.Combine(InstallPath, "BrowserSubprocess64.exe");
                 var outputBrowserSubprocess = Path.Combine(InstallPath, "DwgGrillTool", "BrowserSubprocess.exe");
                 string key = "HIGHDPIAWARE";
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 2)
@@ -124,9 +124,9 @@ namespace Velnera.Utils
                 {
                     reg.SetValue(browserSubprocess, key);
                 }
-                if (File.Exists(BrowserSubprocess64))
+                if (File.Exists(browserSubprocess64))
                 {
-                    reg.SetValue(BrowserSubprocess64, key);
+                    reg.SetValue(browserSubprocess64, key);
                 }
                 if (File.Exists(outputBrowserSubprocess))
                 {
@@ -153,10 +153,10 @@ namespace Velnera.Utils
                     return;
                 }
                 var browserSubprocess = Path.Combine(InstallPath, "BrowserSubprocess.exe");
-                var BrowserSubprocess64 = Path.Combine(InstallPath, "BrowserSubprocess64.exe");
+                var browserSubprocess64 = Path.Combine(InstallPath, "BrowserSubprocess64.exe");
                 var outputBrowserSubprocess = Path.Combine(InstallPath, "DwgGrillTool", "BrowserSubprocess.exe");
                 reg.DeleteValue(browserSubprocess, false);
-                reg.DeleteValue(BrowserSubprocess64, false);
+                reg.DeleteValue(browserSubprocess64, false);
                 reg.DeleteValue(outputBrowserSubprocess, false);
                 reg.Close();
                 reg.Dispose();
@@ -252,27 +252,27 @@ namespace Velnera.Utils
                 {
                     velneRa = key.CreateSubKey("VelneRa", RegistryKeyPermissionCheck.ReadWriteSubTree);
                 }
-                var extremeWinner = velneRa.OpenSubKey(keyName, true);
-                if (extremeWinner == null)
+                var productKey = velneRa.OpenSubKey(keyName, true);
+                if (productKey == null)
                 {
-                    extremeWinner = velneRa.CreateSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    productKey = velneRa.CreateSubKey(keyName, RegistryKeyPermissionCheck.ReadWriteSubTree);
                 }
 
-                var regInstallPath = extremeWinner.GetValue("INSTALLPATH");
+                var regInstallPath = productKey.GetValue("INSTALLPATH");
                 if (regInstallPath != null)
                 {
                     if (filenamePath.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar)
                         !=
                         regInstallPath.ToString().Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar))
                     {
-                        extremeWinner.SetValue("Description", description);
-                        extremeWinner.SetValue("INSTALLPATH", filenamePath);
+                        productKey.SetValue("Description", description);
+                        productKey.SetValue("INSTALLPATH", filenamePath);
                     }
                 }
                 else
                 {
-                    extremeWinner.SetValue("Description", description);
-                    extremeWinner.SetValue("INSTALLPATH", filenamePath);
+                    productKey.SetValue("Description", description);
+                    productKey.SetValue("INSTALLPATH", filenamePath);
                 }
                 key.Close();
                 key.Dispose();
