@@ -231,8 +231,7 @@ namespace Velnera.AppUpdater
                 bool isRun = OpenInExcelByPath(excelDir);
                 if (!isRun)
                 {
-                    bool isRun1 = OpenInExcelByEnv();
-                    if (isRun1)
+                    if (OpenInExcelByEnv())
                     {
                         return;
                     }
@@ -306,11 +305,11 @@ namespace Velnera.AppUpdater
                     verList.Add(subVer);
                 }
             }
-            verList.Sort(delegate(string x, string y) { return Compare(x, y); });
-            for (int i = verList.ToArray().Length - 1; i >= 0 && i < verList.ToArray().Length; i--)
+            verList.Sort(Compare);
+            for (int i = verList.Count - 1; i >= 0 && i < verList.Count; i--)
             {
                 double ver;
-                if (double.TryParse(verList.ToArray()[i], out ver))
+                if (double.TryParse(verList[i], out ver))
                 {
                     string excelPath = "";
                     if (GetExcelDir(excelKey.OpenSubKey(ver + ".0\\Excel\\InstallRoot"), ref excelPath, ref excelDir)

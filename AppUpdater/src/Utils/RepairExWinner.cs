@@ -108,7 +108,7 @@ namespace Velnera.Utils
                 XmlDocument xmlDoc = new XmlDocument();
                 xmlDoc.Load(path);
                 XmlNode xmlDocNode = xmlDoc.SelectSingleNode("FormulaGroups");
-                foreach (XmlElement childNode in ((XmlElement)xmlDocNode).ChildNodes)
+                foreach (XmlElement childNode in xmlDocNode.ChildNodes)
                 {
                     if (childNode.HasAttribute("Guid") && childNode.GetAttribute("Guid") == "232cc66d-f0b4-4cb6-94e8-ab89f93dfc46")
                         return;
@@ -566,7 +566,7 @@ namespace Velnera.Utils
 
                     openXllPath = openXllPath.ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
 
-                    if (EndsWithXll(openXllPath.ToString()))
+                    if (EndsWithXll(openXllPath))
                     {
                         excelExKey.DeleteValue(item);
                         flag = true;
@@ -969,7 +969,7 @@ namespace Velnera.Utils
                         {
                             string dirPath = locKey.GetValue("Path")?.ToString() ?? string.Empty;
                             dirPath = dirPath.Trim().ToLower().Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar);
-                            if (installDir != dirPath.ToString() && (!Directory.Exists(dirPath.ToString()) || File.Exists(Path.Combine(dirPath.ToString(), "exwinner.xll")) || File.Exists(Path.Combine(dirPath.ToString(), "exwinner64.xll"))))
+                            if (installDir != dirPath && (!Directory.Exists(dirPath) || File.Exists(Path.Combine(dirPath, "exwinner.xll")) || File.Exists(Path.Combine(dirPath, "exwinner64.xll"))))
                                 excelExKey.DeleteSubKey(item, false);
                             locKey.Close();
                         }
