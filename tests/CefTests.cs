@@ -10,7 +10,7 @@ using Xunit;
 namespace ExWinner.Tests
 {
     /// <summary>
-    /// Part 001: BrowserSubprocess.exe and CEFOtherUtils.
+    /// BrowserSubprocess.exe and CEFOtherUtils.
     /// </summary>
     public class CefTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace ExWinner.Tests
 {
     /// <summary>
-    /// Part 002: the launcher AppStart and the repair library RepairExWinner.
+    /// The launcher AppStart and the repair library RepairExWinner.
     /// </summary>
     public class RepairTests : IDisposable
     {
